@@ -85,7 +85,7 @@ namespace Cybelio.Messaging.Server
 
                         if ( message != null )
                         {
-                            Payload payload = message.Body as Payload;
+                            PayloadBase payload = message.Body as PayloadBase;
                             if ( payload != null )
                             {
                                 receivedCounter++;

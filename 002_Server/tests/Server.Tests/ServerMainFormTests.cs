@@ -1,0 +1,42 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+using Cybelio.Messaging.Common;
+using RabbitMQ.Client;
+using Constants = Cybelio.Messaging.Common.Constants;
+using Xunit;
+
+namespace Cybelio.Messaging.Server.Tests
+{
+    public class ServerMainFormTests
+    {
+        [Fact]
+        public void CountsThePayloadsThatTheExampleSendsAndGoesOnAfterAReceiveError()
+        {
+            using ( IConnection connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection() )
+            using ( IModel channel = connection.CreateModel() )
+            {
+                channel.QueueDeclare( Constants.QueueName, true, false, false, null );
+                channel.QueuePurge( Constants.QueueName );
+                channel.BasicPublish( "", Constants.QueueName, null, new byte[] { 1, 2, 3 } );
+            }
+            var form = new ServerMainForm();
+            new Thread( () => Application.Run( form ) ).Start();
+
+            Example.Main( new[] { "3334" } );
+
+            string text = "";
+            for ( int i = 0; i < 600 && !text.Contains( "Received 10000 messages" ); i++ )
+            {
+                Thread.Sleep( 100 );
+                if ( form.IsHandleCreated )
+                {
+                    text = (string)form.Invoke( new Func<string>( () => form.Controls[0].Text ) );
+                }
+            }
+            form.Invoke( new Action( form.Close ) );
+            Assert.Equal( "End of Stream encountered before parsing was completed." + Environment.NewLine
+                + "Received 10000 messages" + Environment.NewLine, text );
+        }
+    }
+}
