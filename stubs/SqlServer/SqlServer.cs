@@ -134,17 +134,25 @@ static class SqlServer
                     for ( int i = 0; i < types.Length; i++ )
                     {
                         object value = reader.GetValue( i );
-                        if ( types[i] == INTN || types[i] == FLTN )
+                        if ( value is DBNull )
                         {
-                            reply.Write( (byte)( value is DBNull ? 0 : 8 ) );
-                            if ( types[i] == INTN && !( value is DBNull ) ) reply.Write( Convert.ToInt64( value ) );
-                            if ( types[i] == FLTN && !( value is DBNull ) ) reply.Write( Convert.ToDouble( value ) );
+                            reply.Write( types[i] == INTN || types[i] == FLTN ? new byte[] { 0 } : new byte[] { 0xFF, 0xFF } );
+                        }
+                        else if ( types[i] == INTN )
+                        {
+                            reply.Write( (byte)8 );
+                            reply.Write( Convert.ToInt64( value ) );
+                        }
+                        else if ( types[i] == FLTN )
+                        {
+                            reply.Write( (byte)8 );
+                            reply.Write( Convert.ToDouble( value ) );
                         }
                         else
                         {
-                            byte[] bytes = value is DBNull ? null : value as byte[] ?? Encoding.Unicode.GetBytes( Convert.ToString( value, CultureInfo.InvariantCulture ) );
-                            reply.Write( (ushort)( bytes == null ? 0xFFFF : bytes.Length ) );
-                            reply.Write( bytes ?? new byte[0] );
+                            byte[] bytes = value as byte[] ?? Encoding.Unicode.GetBytes( Convert.ToString( value, CultureInfo.InvariantCulture ) );
+                            reply.Write( (ushort)bytes.Length );
+                            reply.Write( bytes );
                         }
                     }
                 }
