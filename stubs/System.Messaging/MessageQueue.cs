@@ -20,7 +20,7 @@ namespace System.Messaging
 
     public class Message
     {
-        public object Body { get; set; }
+        public Stream BodyStream { get; set; }
     }
 
     public class BinaryMessageFormatter
@@ -32,11 +32,6 @@ namespace System.Messaging
             var stream = new MemoryStream();
             formatter.Serialize( stream, body );
             return stream.ToArray();
-        }
-
-        internal object Read( byte[] body )
-        {
-            return formatter.Deserialize( new MemoryStream( body ) );
         }
     }
 
@@ -105,7 +100,7 @@ namespace System.Messaging
         public Message EndReceive( IAsyncResult asyncResult )
         {
             BasicGetResult result = ( (Task<BasicGetResult>)asyncResult ).GetAwaiter().GetResult();
-            return new Message { Body = Formatter.Read( result.Body.ToArray() ) };
+            return new Message { BodyStream = new MemoryStream( result.Body.ToArray() ) };
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using Cybelio.Messaging.Common;
 using System.ComponentModel;
 using System.Messaging;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
 namespace Cybelio.Messaging.Server
@@ -85,7 +86,8 @@ namespace Cybelio.Messaging.Server
 
                         if ( message != null )
                         {
-                            PayloadBase payload = message.Body as PayloadBase;
+                            // Read through PayloadBinder, which refuses a body of any other type before building it.
+                            PayloadBase payload = new BinaryFormatter { Binder = new PayloadBinder() }.Deserialize( message.BodyStream ) as PayloadBase;
                             if ( payload != null )
                             {
                                 receivedCounter++;

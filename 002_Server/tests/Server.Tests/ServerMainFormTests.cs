@@ -1,4 +1,5 @@
 using System;
+using System.Messaging;
 using System.Threading;
 using System.Windows.Forms;
 using Cybelio.Messaging.Common;
@@ -22,11 +23,22 @@ namespace Cybelio.Messaging.Server.Tests
             }
             var form = new ServerMainForm();
             new Thread( () => Application.Run( form ) ).Start();
+            WaitFor( form, "End of Stream" );
+            new MessageQueue( Constants.QueueName ) { Formatter = new BinaryMessageFormatter() }.Send( new Version( 1, 0 ) );
 
             Example.Main( new[] { "3334" } );
 
+            string text = WaitFor( form, "Received 10000 messages" );
+            form.Invoke( new Action( form.Close ) );
+            Assert.Equal( "End of Stream encountered before parsing was completed." + Environment.NewLine
+                + "System.Version is not a payload" + Environment.NewLine
+                + "Received 10000 messages" + Environment.NewLine, text );
+        }
+
+        static string WaitFor( ServerMainForm form, string expected )
+        {
             string text = "";
-            for ( int i = 0; i < 600 && !text.Contains( "Received 10000 messages" ); i++ )
+            for ( int i = 0; i < 600 && !text.Contains( expected ); i++ )
             {
                 Thread.Sleep( 100 );
                 if ( form.IsHandleCreated )
@@ -34,9 +46,7 @@ namespace Cybelio.Messaging.Server.Tests
                     text = (string)form.Invoke( new Func<string>( () => form.Controls[0].Text ) );
                 }
             }
-            form.Invoke( new Action( form.Close ) );
-            Assert.Equal( "End of Stream encountered before parsing was completed." + Environment.NewLine
-                + "Received 10000 messages" + Environment.NewLine, text );
+            return text;
         }
     }
 }

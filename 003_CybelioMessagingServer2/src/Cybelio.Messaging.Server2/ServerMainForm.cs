@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Messaging;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Runtime.Serialization.Formatters.Binary;
 
 using Cybelio.Messaging.Common;
 using Cybelio.Messaging.Server2.DB;
@@ -97,7 +98,8 @@ namespace Cybelio.Messaging.Server2
 
                         if ( msg != null )
                         {
-                            PayloadBase message = msg.Body as PayloadBase;
+                            // Read through PayloadBinder, which refuses a body of any other type before building it.
+                            PayloadBase message = new BinaryFormatter { Binder = new PayloadBinder() }.Deserialize( msg.BodyStream ) as PayloadBase;
                             if ( message != null )
                             {
                                 if ( receivedCounter == 0 )

@@ -30,6 +30,7 @@ namespace Cybelio.Messaging.Server2.Tests
             string queueName = Constants.QueueName;
             MessageQueue queue = MessageQueue.Exists( queueName ) ? new MessageQueue( queueName ) : MessageQueue.Create( queueName );
             queue.Formatter = new BinaryMessageFormatter();
+            queue.Send( new Version( 1, 0 ) );
             foreach ( PayloadBase payload in payloads )
             {
                 queue.Send( payload );
@@ -48,6 +49,7 @@ namespace Cybelio.Messaging.Server2.Tests
             Assert.Equal( 1, Count( "TRADE", "Id", trade.Id, "TimeStamp", trade.TimeStamp, "SellerId", trade.SellerId, "BuyerId", trade.BuyerId,
                 "TradeAgreementId", trade.TradeAgreementId, "InstrumentId", trade.InstrumentId, "Value", trade.Value, "Volume", trade.Volume ) );
             Assert.Contains( "SQLite Error 19: 'UNIQUE constraint failed: BID.Id'.", text );
+            Assert.Contains( "System.Version is not a payload", text );
         }
 
         static int Count( string table, params object[] columnsAndValues )
