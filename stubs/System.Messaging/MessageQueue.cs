@@ -46,6 +46,8 @@ namespace System.Messaging
         {
             this.path = path;
             channel = connection.CreateModel();
+            // The client sends on a thread of its own: closing at exit sends what is still waiting there.
+            AppDomain.CurrentDomain.ProcessExit += ( sender, e ) => connection.Close();
         }
 
         public BinaryMessageFormatter Formatter { get; set; }
