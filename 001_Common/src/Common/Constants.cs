@@ -8,8 +8,7 @@ namespace Cybelio.Messaging.Common
         {
             get
             {
-                string result = string.Format("{0}{1}", QUEUENAME_PREFIX, DEFAULT_QUEUE_NAME);
-                return result;
+                return string.Format("{0}{1}", QUEUENAME_PREFIX, DEFAULT_QUEUE_NAME);
             }
         }
     }
