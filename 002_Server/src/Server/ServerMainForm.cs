@@ -45,8 +45,7 @@ namespace Cybelio.Messaging.Server
         {
             if ( this.InvokeRequired )
             {
-                LogMessageDelegate argument = new LogMessageDelegate ( LogMessage );
-                Invoke ( argument, (object)text);                               
+                Invoke ( new LogMessageDelegate ( LogMessage ), text );
             }
             else
             {
